@@ -24,7 +24,7 @@ namespace audStreamBuilder
 
             m_seekTable = new List<ushort>();
 
-            string seekFilePath = fileName.ToUpper().Replace(".DATA", ".SEEKTABLE");
+            string seekFilePath = Path.ChangeExtension(fileName, ".SEEKTABLE");
             if (!File.Exists(seekFilePath))
             {
                 throw new Exception("Unable to find seek table");
@@ -46,7 +46,7 @@ namespace audStreamBuilder
 
         private void LoadSeekTable(string fileName)
         {
-            string seekFilePath = fileName.ToUpper().Replace(".DATA", ".SEEKTABLE");
+            string seekFilePath = Path.ChangeExtension(fileName, ".SEEKTABLE");
 
             if (!File.Exists(seekFilePath))
             {
@@ -335,7 +335,7 @@ namespace audStreamBuilder
 
         private void LoadSeekTable(string fileName)
         {
-            string seekFilePath = fileName.ToUpper().Replace(".DATA", ".SEEKTABLE");
+            string seekFilePath = Path.ChangeExtension(fileName, ".SEEKTABLE");
 
             if (!File.Exists(seekFilePath))
             {

@@ -10,7 +10,7 @@ namespace audStreamBuilder
     /// Base for one codec's streaming view of a built wave. Subclasses report the next packet's
     /// sample and time range and hand out the packet bytes, advancing NextPacketIndex.
     /// </summary>
-    public abstract class DataStreamBase
+    public abstract partial class DataStreamBase
     {
         private readonly string m_platform;
 
@@ -76,9 +76,8 @@ namespace audStreamBuilder
 
         private void LoadFormatChunk(string fileName)
         {
-            // The companion file name is derived by upper-casing the path and swapping the
-            // extension, so the data path must contain ".DATA" in any case.
-            string formatName = fileName.ToUpper().Replace(".DATA", ".FORMAT");
+            // The companion file name is the data path with its extension swapped.
+            string formatName = Path.ChangeExtension(fileName, ".FORMAT");
             if (!File.Exists(formatName))
             {
                 throw (new Exception("Unable to find format chunk"));

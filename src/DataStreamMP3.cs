@@ -37,7 +37,7 @@ namespace audStreamBuilder
             Platform = platform;
             m_streamingPacketBytes = streamingPacketBytes;
             m_seekTable = new List<ushort>();
-            string seektableName = fileName.ToUpper().Replace(".DATA", ".SEEKTABLE");
+            string seektableName = Path.ChangeExtension(fileName, ".SEEKTABLE");
             if (!File.Exists(seektableName))
             {
                 throw (new Exception("Unable to find seek table"));
@@ -77,7 +77,7 @@ namespace audStreamBuilder
         /// </summary>
         private void LoadSeekTable(string fileName)
         {
-            string seektableName = fileName.ToUpper().Replace(".DATA", ".SEEKTABLE");
+            string seektableName = Path.ChangeExtension(fileName, ".SEEKTABLE");
             if (!File.Exists(seektableName))
             {
                 throw (new Exception("Unable to find seek table"));

@@ -55,7 +55,7 @@ namespace audStreamBuilder
 
         private void LoadSeekTable(string fileName)
         {
-            string seektableName = fileName.ToUpper().Replace(".DATA", ".SEEKTABLE");
+            string seektableName = Path.ChangeExtension(fileName, ".SEEKTABLE");
             if (!File.Exists(seektableName))
             {
                 throw new Exception("Unable to find seek table");

@@ -46,10 +46,9 @@ namespace audStreamBuilder
             {
                 if (string.Compare (file.Extension, ".DATA", true) == 0)
                 {
-                    // Each .DATA file needs a sibling .XML with its wave metadata; the path is
-                    // upper-cased before the extension swap, so the metadata path is the
-                    // upper-case form of the data path.
-                    var waveFile = new WaveProperties (file.FullName.ToUpper ().Replace (".DATA", ".XML"));
+                    // Each .DATA file needs a sibling .XML with its wave metadata, found by
+                    // swapping the extension of the data path.
+                    var waveFile = new WaveProperties (Path.ChangeExtension (file.FullName, ".XML"));
                     waveFiles.Add (waveFile);
                     // The platform encoder picks the stream class. Under PCMENCODER, the built
                     // asset's compression type picks it, and anything unrecognised falls back to
