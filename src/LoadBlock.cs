@@ -139,6 +139,8 @@ namespace audStreamBuilder
                 packetAssigned = true;
             }
 
+            TrimPackets (debugOut);
+
             // Set all start offsets, as they depend on the others
             uint currentStartOffset = 0;
             // Start offsets are cumulative packet counts in stream order. Example: with counts 5,
@@ -149,10 +151,6 @@ namespace audStreamBuilder
                 metadata.StartOffsetPackets = currentStartOffset;
                 currentStartOffset += metadata.NumPackets;
             }
-
-            // Trimming runs after the offsets are set, so a whole packet removed here is not
-            // reflected in the offsets.
-            TrimPackets (debugOut);
 
             if (packetAssigned)
             {
