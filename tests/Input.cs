@@ -29,6 +29,18 @@ namespace audStreamBuilder.Tests
         }
 
         /// <summary>
+        /// LEFT and RIGHT, name hashes 1 and 2: 4096 samples in 512-byte packets, 16 packets of
+        /// 256 samples a stream, unless RIGHT is given another length or rate.
+        /// </summary>
+        public static string TwoPcmStreams (ushort rightSampleRate = 32000, uint rightLength = 4096)
+        {
+            var dir = NewDirectory ();
+            WriteWave (dir, "LEFT", Samples (4096, 0), 4096, nameHash: 1);
+            WriteWave (dir, "RIGHT", Samples (4096, 10000), rightLength, nameHash: 2, sampleRate: rightSampleRate);
+            return dir;
+        }
+
+        /// <summary>
         /// Writes NAME.DATA, NAME.FORMAT (big-endian when asked), NAME.XML and, when given,
         /// NAME.SEEKTABLE. Returns the .DATA path.
         /// </summary>

@@ -9,19 +9,10 @@ namespace audStreamBuilder.Tests
 {
     public class PcmBuildTests
     {
-        // 4096 samples in 512-byte packets: 16 packets of 256 samples a stream.
-        private static string TwoPcmStreams ()
-        {
-            var dir = Input.NewDirectory ();
-            Input.WriteWave (dir, "LEFT", Input.Samples (4096, 0), 4096, nameHash: 1);
-            Input.WriteWave (dir, "RIGHT", Input.Samples (4096, 10000), 4096, nameHash: 2);
-            return dir;
-        }
-
         [Fact]
         public void BuildsInterleavedBlocksSeekTableAndStreamFormat ()
         {
-            var output = Input.Build (TwoPcmStreams (), "PC");
+            var output = Input.Build (Input.TwoPcmStreams (), "PC");
 
             // 8192-byte blocks hold 14 packets, 7 a stream: blocks of 7, 7 and 2 packets a stream.
             var format = File.ReadAllBytes (Path.Combine (output, "SET.STREAMFORMAT"));
@@ -58,7 +49,7 @@ namespace audStreamBuilder.Tests
         [Fact]
         public void SerializeAlignsPacketDataFromTheFileStartAndPadsOnlyWhenAsked ()
         {
-            var block = new LoadBlock (Input.BlockBytes, Input.PacketBytes, PcStreams (TwoPcmStreams ()), "PC", "PCM");
+            var block = new LoadBlock (Input.BlockBytes, Input.PacketBytes, PcStreams (Input.TwoPcmStreams ()), "PC", "PCM");
             Assert.True (block.Build (null));
             var encrypter = EncrypterFactory.Create ("");
             foreach (var pad in new[] { true, false })
@@ -78,7 +69,7 @@ namespace audStreamBuilder.Tests
         [Fact]
         public void BlockHoldsPacketsUpToItsCapacityAndStopsWhenStreamsEnd ()
         {
-            var streams = PcStreams (TwoPcmStreams ());
+            var streams = PcStreams (Input.TwoPcmStreams ());
             var packets = new[] { 7, 14, 16, 16 };
             var more = new[] { true, true, true, false };
             for (var i = 0; i < packets.Length; i++)
