@@ -361,9 +361,9 @@ namespace audStreamBuilder
 
         public override int NextStartSample()
         {
-            // Once NextPacketIndex reaches the last table entry, there is no later packet start,
+            // Once NextPacketIndex passes the last table entry, there is no later packet start,
             // so this returns -1.
-            if (NextPacketIndex == (m_seekTable.Count - 1))
+            if (NextPacketIndex == m_seekTable.Count)
                 return -1;
 
             return (int)PlatformSpecific.FixEndian(m_seekTable[NextPacketIndex], Platform);

@@ -83,9 +83,9 @@ namespace audStreamBuilder
         
         public override int NextStartSample()
         {
-            // The last table entry has no following packet, so the stream reports no further start
-            // there.
-            if (NextPacketIndex == m_seekTable.Count - 1)
+            // Past the last table entry there is no further packet, so the stream reports no
+            // further start there.
+            if (NextPacketIndex == m_seekTable.Count)
             {
                 return (-1);
             }

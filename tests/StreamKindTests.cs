@@ -53,8 +53,8 @@ namespace audStreamBuilder.Tests
         /// <summary>
         /// One wave of the kind that the platform and compression type pick. PS3 and MP3: frames
         /// of frameBytes each, listed by a seek table of 16-bit frame sizes; Xenon and XMA2: 16
-        /// packets of 1000 samples, listed by a big-endian seek table of packet ends; ADPCM,
-        /// ATRAC9 and PCM: 16 plain packets.
+        /// packets of 1000 samples, listed by a big-endian seek table of the starts after packet
+        /// 0; ADPCM, ATRAC9 and PCM: 16 plain packets.
         /// </summary>
         private static string WriteKind (string dir, string name, string platform, string compressionType, int frameBytes, uint nameHash = 1)
         {
@@ -67,7 +67,7 @@ namespace audStreamBuilder.Tests
             }
             else if (platform == "XENON" || compressionType == "XMA2")
             {
-                seekTable = Words (Enumerable.Range (1, 16).Select (i => (uint) i * 1000), 4, true);
+                seekTable = Words (Enumerable.Range (1, 15).Select (i => (uint) i * 1000), 4, true);
             }
             return Input.WriteWave (dir, name, data, Length (platform, compressionType), nameHash, compressionType: compressionType,
                 seekTable: seekTable, bigEndian: BigEndian (platform));
