@@ -232,7 +232,9 @@ namespace audStreamBuilder
                     {
                         var extraSamples = m_PacketSeekTable[i].Last ().EndSampleIndex -
                                            earliestEndTimeSamples;
-                        if (extraSamples > 0)
+                        // The unsigned difference wraps when the stream ends before the cut, so
+                        // the end samples themselves are compared.
+                        if (m_PacketSeekTable[i].Last ().EndSampleIndex > earliestEndTimeSamples)
                         {
                             if (m_DataStreams[i].IsComplete && debugOut != null)
                             {
