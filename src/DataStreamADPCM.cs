@@ -42,8 +42,8 @@ namespace audStreamBuilder
 
             if (endSample >= m_LengthInSamples)
             {
-                // The last packet's end is clamped to the sample count itself, not count - 1.
-                return NextStartSample() == -1 ? -1 : (int)(m_LengthInSamples);
+                // The last packet's end is clamped to the last sample, count - 1.
+                return NextStartSample() == -1 ? -1 : (int)(m_LengthInSamples - 1);
             }
 
             return (int)endSample;

@@ -40,11 +40,11 @@ namespace audStreamBuilder
             int samplesPerPacket = 1024 * 8;
 
             int endSample = (NextPacketIndex + 1) * samplesPerPacket - 1;
-            // The final end sample is clamped to the sample count, and no -1 is returned here even
+            // The final end sample is clamped to the last sample, and no -1 is returned here even
             // after the stream ends.
             if (endSample >= m_LengthInSamples)
             {
-                return (int)m_LengthInSamples;
+                return (int)m_LengthInSamples - 1;
             }
 
             return endSample;

@@ -38,9 +38,9 @@ namespace audStreamBuilder
 
             if (end >= m_lengthInSamples)
             {
-                // The final packet's end is clamped to the sample count; -1 only once the start is
+                // The final packet's end is clamped to the last sample; -1 only once the start is
                 // past the end too.
-                return NextStartSample() == -1 ? -1 : ((int)(m_lengthInSamples ));
+                return NextStartSample() == -1 ? -1 : ((int)(m_lengthInSamples - 1));
             }
 
             return end;

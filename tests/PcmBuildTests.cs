@@ -92,7 +92,7 @@ namespace audStreamBuilder.Tests
             stream.NextPacket ();
             metadata.AddPacket ();
             Assert.Equal (2u, metadata.NumPackets);
-            Assert.Equal (256u + 300 - 256 + 1, metadata.NumSamples);
+            Assert.Equal (300u, metadata.NumSamples);
             metadata.RemovePacket ();
             Assert.Equal (1u, metadata.NumPackets);
             Assert.Equal (256u, metadata.NumSamples);

@@ -120,9 +120,9 @@ namespace audStreamBuilder.Tests
         [InlineData ("PC", "MP3", 12, "0-5759 5760-11519 63360-69019")]
         [InlineData ("XENON", "XMA2", 16, "0-999 1000-1999 15000-15999")]
         [InlineData ("PC", "XMA2", 16, "0-999 1000-1999 15000-15999")]
-        [InlineData ("PC", "ADPCM", 16, "0-1015 1016-2031 15240-16240")]
-        [InlineData ("PC", "ATRAC9", 16, "0-8191 8192-16383 122880-130072")]
-        [InlineData ("PC", "PCM", 16, "0-255 256-511 3840-4000")]
+        [InlineData ("PC", "ADPCM", 16, "0-1015 1016-2031 15240-16239")]
+        [InlineData ("PC", "ATRAC9", 16, "0-8191 8192-16383 122880-130071")]
+        [InlineData ("PC", "PCM", 16, "0-255 256-511 3840-3999")]
         public void EachKindGivesPacketStartAndEndSamplesUpToTheLastPacket (string platform, string compressionType, int packets, string firstSecondAndLast)
         {
             var stream = Open (WriteKind (Input.NewDirectory (), "ONE", platform, compressionType, 100), platform, compressionType);
