@@ -159,7 +159,7 @@ namespace audStreamBuilder
                         projectSettings.GetCurrentPlatform ().StreamingPacketBytes,
                         streams,
                         Platform,
-                        waveFiles[0].BuiltAsset.CompressionType);
+                        waveFiles.Count > 0 ? waveFiles[0].BuiltAsset.CompressionType : null);
                     if (lb.Build (debugOut))
                     {
                         loadBlocks.Add (lb);
