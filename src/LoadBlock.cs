@@ -328,7 +328,7 @@ namespace audStreamBuilder
         /// The block is built in memory, then encrypted and written as one buffer. Alignment uses
         /// the output position, so blocks must be written in order to a stream that starts at 0.
         /// </summary>
-        public void Serialize (BinaryWriter bw, IEncrypter crytpo, bool doPadBlock = true)
+        public void Serialize (BinaryWriter bw, IEncrypter encrypter, bool doPadBlock = true)
         {
             var memStream = new MemoryStream();
             var bw2 = new BinaryWriter(memStream);
@@ -361,8 +361,7 @@ namespace audStreamBuilder
                 {
                     while (packetBytesInLastSector % 16 != 0)
                     {
-                        byte padding = 0;
-                        bw2.Write (padding);
+                        bw2.Write ((byte) 0);
                         packetBytesInLastSector += 1;
                     }
                 }
@@ -382,13 +381,13 @@ namespace audStreamBuilder
             // no need for end marker, as it's all zeroes unless it's really at the end of the file.
             bw2.Flush ();
             // Only the written bytes are copied; GetBuffer can return a larger internal array.
-            var buffSize = new byte[memStream.Position];
+            var blockBytes = new byte[memStream.Position];
             var buffMem = memStream.GetBuffer ();
             for (var i = 0; i < memStream.Position; i++)
             {
-                buffSize[i] = buffMem[i];
+                blockBytes[i] = buffMem[i];
             }
-            bw.Write (crytpo.Encrypt (buffSize));
+            bw.Write (encrypter.Encrypt (blockBytes));
         }
     }
 }
