@@ -33,7 +33,7 @@ namespace audStreamBuilder
                 return -1;
             }
 
-            return (int)startSample;
+            return startSample;
         }
 
         public override int NextEndSample()
@@ -46,7 +46,7 @@ namespace audStreamBuilder
                 return NextStartSample() == -1 ? -1 : (int)(m_LengthInSamples - 1);
             }
 
-            return (int)endSample;
+            return endSample;
         }
 
         public override float NextStartTime()

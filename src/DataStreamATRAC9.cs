@@ -32,7 +32,7 @@ namespace audStreamBuilder
                 return -1;
             }
 
-            return (int)startSample;
+            return startSample;
         }
 
         public override int NextEndSample()

@@ -29,7 +29,7 @@ namespace audStreamBuilder
                 return -1;
             }
 
-            return (int)start;
+            return start;
         }
 
         public override int NextEndSample()
