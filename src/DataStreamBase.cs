@@ -91,13 +91,13 @@ namespace audStreamBuilder
             LengthInSamples = PlatformSpecific.FixEndian(reader.ReadUInt32(), m_platform);
             reader.ReadInt32();     // Unknown parameter 1
             SampleRate = PlatformSpecific.FixEndian(reader.ReadUInt16(), m_platform);
+            // HeadRoom read here replaces the value taken from the built asset in the constructor.
             HeadRoom = PlatformSpecific.FixEndian(reader.ReadInt16(), m_platform);
             // LoopBegin is read without endian correction, unlike the fields before it.
             LoopBegin = reader.ReadUInt16();
             reader.ReadUInt16();     // Loop end sample
             reader.ReadUInt16();     // Unknown parameter 2
             reader.ReadByte();      // Unknown parameter 3
-            // HeadRoom read here replaces the value taken from the built asset in the constructor.
             Format = reader.ReadByte();
 
             Console.WriteLine("{0}: length {1}, sampleRate {2}, headroom {3}, format {4}", 
