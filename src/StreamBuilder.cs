@@ -35,8 +35,8 @@ namespace audStreamBuilder
             // access throw.
             if (projectSettings.FailBuildAtStage != null)
             {
-                string [] tokenizedFilePath = projectSettings.FailBuildAtStage.Split (',');
-                if (tokenizedFilePath[0] == "audStreamBuilder" && inputFiles.Name == tokenizedFilePath[1])
+                string [] toolAndDirectory = projectSettings.FailBuildAtStage.Split (',');
+                if (toolAndDirectory[0] == "audStreamBuilder" && inputFiles.Name == toolAndDirectory[1])
                 {
                     throw new Exception ("Failing on command - " + projectSettings.FailBuildAtStage);
                 }
